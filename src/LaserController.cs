@@ -203,6 +203,7 @@ namespace LaserPanelUserControl
                     string[] split = resp.Split(',');
                     this.model = split[1];
                     this.serial = split[2];
+                    this.wavelength = split[3];
                     this.fwVersion = split[4];
                     this.connection = testPort;
                     return true;
@@ -259,6 +260,7 @@ namespace LaserPanelUserControl
             
             string resp = "error";
             Boolean errs = false;
+            errors = new List<string>();
             logger?.LogLine("SYST:ERR:COUN?");
             connection.WriteLine("SYST:ERR:COUN?");
             resp = connection.ReadLine();
@@ -266,7 +268,6 @@ namespace LaserPanelUserControl
             if (resp != "0\r")
             {
                 errs = true;
-                errors = new List<string>();
                 string err = "err";
                 while(true)
                 {
@@ -312,6 +313,7 @@ namespace LaserPanelUserControl
             string resp = connection.ReadLine();
             logger?.LogLine(resp);
             Boolean errs = false;
+            errors = new List<string>();
             logger?.LogLine("SYST:ERR:COUN?");
             this.connection.WriteLine("SYST:ERR:COUN?");
             string errCount = this.connection.ReadLine();
@@ -319,7 +321,6 @@ namespace LaserPanelUserControl
             if (errCount != "0\r")
             {
                 errs = true;
-                errors = new List<string>();
                 string err = "err";
                 while(true)
                 {
