@@ -46,7 +46,7 @@ namespace LaserPanelUserControl
                 testPort.WriteLine("*IDN?");
                 resp = testPort.ReadLine();
             }
-            catch (System.TimeoutException e)
+            catch (System.TimeoutException)
             {
                 if (testPort != null && testPort.IsOpen)
                 {
@@ -75,7 +75,7 @@ namespace LaserPanelUserControl
                 {
                     testPort.Close();
                 }
-                catch (System.IO.IOException e2)
+                catch (System.IO.IOException)
                 {
                     // couldn't close port, it was probably already closd or something weird is going on
                 }
@@ -113,7 +113,7 @@ namespace LaserPanelUserControl
                     {
                         testPort.Close();
                     }
-                    catch (Exception e)
+                    catch (Exception)
                     {
                         // couldn't close port, it was probably already closd or something weird is going on
                     }
@@ -160,7 +160,7 @@ namespace LaserPanelUserControl
                     testPort.WriteLine("*IDN?");
                     resp = testPort.ReadLine();
                 }
-                catch (System.TimeoutException e)
+                catch (System.TimeoutException)
                 {
                     if (testPort != null && testPort.IsOpen)
                     {
@@ -186,7 +186,7 @@ namespace LaserPanelUserControl
                     {
                         testPort.Close();
                     }
-                    catch (System.IO.IOException e2)
+                    catch (System.IO.IOException)
                     {
                         // couldn't close port, it was probably already closd or something weird is going on
                     }
@@ -220,7 +220,7 @@ namespace LaserPanelUserControl
                         {
                             testPort.Close();
                         }
-                        catch (Exception e)
+                        catch (Exception)
                         {
                             // couldn't close port, it was probably already closd or something weird is going on
                         }
@@ -240,7 +240,7 @@ namespace LaserPanelUserControl
             {
                 this.connection.Close();
             }
-            catch (System.IO.IOException e2)
+            catch (System.IO.IOException)
             {
                 // couldn't close port, it was probably already closd or something weird is going on
             }
@@ -379,7 +379,7 @@ namespace LaserPanelUserControl
                 logger?.LogLine(resp);
                 return resp;
             }
-            catch (System.TimeoutException e)
+            catch (System.TimeoutException)
             {
                 return "";
             }
