@@ -25,9 +25,9 @@ namespace LaserPanelUserControl
         public string testport()
         {
             connection.WriteLine("*IDN?");
-            string resp2 = connection.ReadLine();
-            Console.WriteLine(resp2);
-            return resp2;
+            string resp = connection.ReadLine();
+            Console.WriteLine(resp);
+            return resp;
         }
 
         
